@@ -72,6 +72,8 @@ namespace TrailCleaner.Tests
             yield return new object[] { "zlib", "compression=\"zlib:2048\"", "", TestImages.Zlib(data) };
             yield return new object[] { "lz4", "compression=\"lz4:2048\"", "", TestImages.Lz4(data, 128) };
             yield return new object[] { "byte-shuffled", "compression=\"zlib+sh:2048:2\"", "", TestImages.Zlib(TestImages.Shuffle(data, 2)) };
+            yield return new object[] { "zstd", "compression=\"zstd:2048\"", "", TestImages.Zstd(data) };
+            yield return new object[] { "zstd-shuffled", "compression=\"zstd+sh:2048:2\"", "", TestImages.Zstd(TestImages.Shuffle(data, 2)) };
             yield return new object[] { "embedded", "", "<Data encoding=\"base64\">" + Convert.ToBase64String(data) + "</Data>", null };
         }
 
@@ -85,9 +87,10 @@ namespace TrailCleaner.Tests
 
         public static IEnumerable<object[]> BadXisfBlocks()
         {
-            byte[] data = TestImages.XisfBytes;
+            byte[] data = TestImages.XisfBytes, zstd = TestImages.Zstd(data);
             yield return new object[] { "checksum=\"sha1:0000000000000000000000000000000000000000\"", data, "Prüfsumme" };
             yield return new object[] { "compression=\"zlib:2046\"", TestImages.Zlib(data.Take(2046).ToArray()), "Größe" };
+            yield return new object[] { "compression=\"zstd:2048\"", zstd.Take(zstd.Length - 4).ToArray(), "Zstandard" };
         }
 
         [Theory]

@@ -3,14 +3,15 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
 using DNTrailCleaner;
 
 namespace TrailCleaner.Tests
 {
     /// <summary>
-    /// Makes the files the tests read: FITS through the program's own FitsBuffer, XISF, and a
-    /// synthetic sky of noise, stars and a straight trail.
+    /// Makes the files the tests read: FITS through the program's own FitsBuffer, XISF, a minimal
+    /// DNG-structured camera raw file, and a synthetic sky of noise, stars and a straight trail.
     /// </summary>
     static class TestImages
     {
@@ -129,6 +130,17 @@ namespace TrailCleaner.Tests
             return output.ToArray();
         }
 
+        [DllImport("libzstd.so.1")]
+        static extern UIntPtr ZSTD_compress(byte[] destination, UIntPtr capacity, byte[] source, UIntPtr size, int level);
+
+        /// <summary>Compresses with the machine's libzstd.</summary>
+        internal static byte[] Zstd(byte[] data)
+        {
+            var output = new byte[data.Length + 1024];
+            Array.Resize(ref output, (int)ZSTD_compress(output, (UIntPtr)output.Length, data, (UIntPtr)data.Length, 3));
+            return output;
+        }
+
         /// <summary>
         /// A raw LZ4 block: the first period bytes as literals, one match at that distance up to
         /// the last 16 bytes, and those as literals.
@@ -140,6 +152,41 @@ namespace TrailCleaner.Tests
             output.Add(0xFF); length(period - 15); output.AddRange(data.Take(period));
             output.Add((byte)period); output.Add((byte)(period >> 8)); length(data.Length - period - 16 - 4 - 15);
             output.Add(0xF0); length(1); output.AddRange(data.Skip(data.Length - 16));
+            return output.ToArray();
+        }
+
+        /// <summary>
+        /// A minimal uncompressed DNG-structured TIFF: 16-bit samples, a 2 x 2 RGGB colour filter
+        /// array, Make and Model.
+        /// </summary>
+        internal static byte[] Dng(int width, int height, ushort[] pixels, string make, string model)
+        {
+            var tags = new SortedDictionary<int, Tuple<int, int, byte[]>>();
+            Action<int, int, int, byte[]> add = (tag, type, count, value) => tags[tag] = Tuple.Create(type, count, value);
+            Func<int, byte[]> word = v => BitConverter.GetBytes((ushort)v);
+            Func<string, byte[]> ascii = text => Encoding.ASCII.GetBytes(text + "\0");
+            add(254, 4, 1, BitConverter.GetBytes(0)); add(256, 4, 1, BitConverter.GetBytes(width)); add(257, 4, 1, BitConverter.GetBytes(height));
+            add(258, 3, 1, word(16)); add(259, 3, 1, word(1)); add(262, 3, 1, word(32803));
+            add(271, 2, make.Length + 1, ascii(make)); add(272, 2, model.Length + 1, ascii(model));
+            add(273, 4, 1, null); add(277, 3, 1, word(1)); add(278, 4, 1, BitConverter.GetBytes(height));
+            add(279, 4, 1, BitConverter.GetBytes(2 * pixels.Length)); add(284, 3, 1, word(1));
+            add(33421, 3, 2, word(2).Concat(word(2)).ToArray()); add(33422, 1, 4, new byte[] { 0, 1, 1, 2 });
+            add(50706, 1, 4, new byte[] { 1, 4, 0, 0 }); add(50708, 2, model.Length + 1, ascii(model));
+            int extra = 8 + 2 + 12 * tags.Count + 4, strip = extra + tags.Values.Where(t => t.Item3 != null && t.Item3.Length > 4).Sum(t => (t.Item3.Length + 1) & ~1);
+            tags[273] = Tuple.Create(4, 1, BitConverter.GetBytes(strip));
+            var output = new MemoryStream();
+            var writer = new BinaryWriter(output);
+            writer.Write(Encoding.ASCII.GetBytes("II*\0")); writer.Write(8); writer.Write((ushort)tags.Count);
+            var data = new List<byte>();
+            foreach (var tag in tags)
+            {
+                writer.Write((ushort)tag.Key); writer.Write((ushort)tag.Value.Item1); writer.Write(tag.Value.Item2);
+                byte[] value = tag.Value.Item3;
+                if (value.Length <= 4) writer.Write(value.Concat(new byte[4 - value.Length]).ToArray());
+                else { writer.Write(extra + data.Count); data.AddRange(value); if (value.Length % 2 == 1) data.Add(0); }
+            }
+            writer.Write(0); writer.Write(data.ToArray());
+            foreach (ushort pixel in pixels) writer.Write(pixel);
             return output.ToArray();
         }
 
