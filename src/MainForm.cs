@@ -26,10 +26,12 @@ namespace DNTrailCleaner
         internal readonly NumericUpDown MaskMargin = new NumericUpDown { Minimum = 0, Maximum = 1000, Value = 3, Width = 60 };
         internal readonly CheckBox ExtendTrails = new CheckBox { Text = "Bis zum Bildrand verlängern", AutoSize = true };
         internal readonly ComboBox ViewMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 130 };
+        internal readonly CheckBox FillBackground = new CheckBox { Text = "Hintergrund füllen", AutoSize = true };
         internal readonly CheckBox DrawTrails = new CheckBox { Text = "Spur zeichnen", Appearance = Appearance.Button, AutoSize = true };
         private readonly Button addFiles = new Button { Text = "Dateien …", AutoSize = true };
         private readonly Button addFolder = new Button { Text = "Ordner …", AutoSize = true };
         private readonly Button analyze = new Button { Text = "Analysieren", AutoSize = true };
+        private readonly Button save = new Button { Text = "Speichern …", AutoSize = true };
         private readonly Button cancelWork = new Button { Text = "Abbrechen", AutoSize = true, Enabled = false };
         private readonly ToolStripStatusLabel status = new ToolStripStatusLabel("Bereit");
         private CancellationTokenSource cancel;
@@ -50,12 +52,13 @@ namespace DNTrailCleaner
             addFiles.Click += (s, e) => ChooseFiles();
             addFolder.Click += (s, e) => ChooseFolder();
             analyze.Click += async (s, e) => await Analyze();
+            save.Click += async (s, e) => await ChooseOutput();
             cancelWork.Click += (s, e) => cancel?.Cancel();
             FormClosing += (s, e) => cancel?.Cancel();
 
             var commands = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true };
             commands.Controls.AddRange(new Control[] {
-                addFiles, addFolder, analyze, cancelWork,
+                addFiles, addFolder, analyze, save, FillBackground, cancelWork,
                 Caption("Empfindlichkeit"), Sensitivity, Caption("Mindestlänge (px)"), MinimumLength,
                 Caption("Rand (px)"), MaskMargin, ExtendTrails, Caption("Ansicht"), ViewMode, DrawTrails });
             var split = new SplitContainer { Dock = DockStyle.Fill, FixedPanel = FixedPanel.Panel1 };
@@ -138,7 +141,7 @@ namespace DNTrailCleaner
         private CancellationTokenSource Begin()
         {
             cancel = new CancellationTokenSource();
-            addFiles.Enabled = addFolder.Enabled = analyze.Enabled = false;
+            addFiles.Enabled = addFolder.Enabled = analyze.Enabled = save.Enabled = false;
             cancelWork.Enabled = true;
             return cancel;
         }
@@ -147,7 +150,7 @@ namespace DNTrailCleaner
         {
             cancel.Dispose();
             cancel = null;
-            addFiles.Enabled = addFolder.Enabled = analyze.Enabled = true;
+            addFiles.Enabled = addFolder.Enabled = analyze.Enabled = save.Enabled = true;
             cancelWork.Enabled = false;
         }
 
@@ -204,6 +207,50 @@ namespace DNTrailCleaner
             {
                 foreach (Document document in queue.Skip(started)) document.Row.SubItems[1].Text = "Abgebrochen";
                 status.Text = source.IsCancellationRequested ? "Analyse abgebrochen" : "Analyse abgeschlossen";
+                End();
+            }
+        }
+
+        private async Task ChooseOutput()
+        {
+            using (var dialog = new FolderBrowserDialog { Description = "Ausgabeordner für die maskierten Kopien wählen" })
+                if (dialog.ShowDialog(this) == DialogResult.OK) await Save(dialog.SelectedPath);
+        }
+
+        /// <summary>
+        /// Writes a masked copy of every valid document in Order below output, in the document's
+        /// folder relative to its Root. A source that changed since its analysis is not written.
+        /// </summary>
+        internal async Task Save(string output)
+        {
+            bool fill = FillBackground.Checked;
+            List<Document> queue = Documents.Where(d => d.Valid).OrderBy(d => d.Order).ToList();
+            CancellationTokenSource source = Begin();
+            try
+            {
+                for (int i = 0; i < queue.Count && !source.IsCancellationRequested; i++)
+                {
+                    Document document = queue[i];
+                    status.Text = "Speichern: " + (i + 1) + " von " + queue.Count;
+                    string relative = RelativePath(document);
+                    string destination = Path.Combine(output, Path.GetDirectoryName(relative), Path.GetFileNameWithoutExtension(relative) + ImageFiles.ExportExtension(document.Path));
+                    try
+                    {
+                        long masked = await Task.Run(() =>
+                        {
+                            FitsImage fits = ImageFiles.Open(document.Path, source.Token, true);
+                            if (fits.Hash() != document.Result.Hash) throw new IOException("Die Datei wurde seit der Analyse geändert und wird nicht gespeichert.");
+                            return fits.SaveMasked(destination, document.Result.Trails, fill, source.Token);
+                        });
+                        document.Row.SubItems[1].Text = "Gespeichert, " + masked + " Pixel maskiert";
+                    }
+                    catch (OperationCanceledException) { document.Row.SubItems[1].Text = "Abgebrochen"; }
+                    catch (Exception ex) { document.Row.SubItems[1].Text = ex.Message; }
+                }
+            }
+            finally
+            {
+                status.Text = source.IsCancellationRequested ? "Speichern abgebrochen" : "Speichern abgeschlossen";
                 End();
             }
         }

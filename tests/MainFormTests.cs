@@ -97,5 +97,48 @@ namespace TrailCleaner.Tests
             Assert.False(result.Trails[0].Enabled);
             Assert.True(result.Trails[1].Enabled);
         }
+    
+        static double[] Values(FitsImage image) { return Enumerable.Range(0, image.Width * image.Height).Select(image.Value).ToArray(); }
+
+        [Fact]
+        public void SavesMaskedCopiesBelowTheOutputFolder()
+        {
+            AddAndAnalyze();
+            Document one = form.Documents[0], two = form.Documents[1];
+            form.Files.Items[1].Selected = true;
+            form.Trails.SetItemChecked(0, false);
+            string output = Path.Combine(folder, "out");
+            Wait(form.Save(output));
+
+            double[] source = Values(ImageFiles.Open(one.Path, CancellationToken.None));
+            double[] saved = Values(ImageFiles.Open(Path.Combine(output, "one.fits"), CancellationToken.None));
+            bool[] mask = FitsImage.RasterMask(600, 400, one.Result.Trails, CancellationToken.None);
+            Assert.True(mask.Count(m => m) > 3000);
+            Assert.Equal(0, Enumerable.Range(0, mask.Length).Count(i => saved[i] != (mask[i] ? 0 : source[i])));
+            Assert.Equal(File.ReadAllBytes(two.Path), File.ReadAllBytes(Path.Combine(output, "sub", "two.fit")));
+
+            form.FillBackground.Checked = true;
+            Wait(form.Save(Path.Combine(folder, "filled")));
+            double[] filled = Values(ImageFiles.Open(Path.Combine(folder, "filled", "one.fits"), CancellationToken.None));
+            double[] masked = Enumerable.Range(0, mask.Length).Where(i => mask[i]).Select(i => filled[i]).OrderBy(v => v).ToArray();
+            Assert.InRange(masked[masked.Length / 2], 990, 1010);
+            Assert.InRange(masked[0], 900, 1100);
+        }
+
+        [Fact]
+        public void RefusesChangedSourcesAndExistingCopies()
+        {
+            AddAndAnalyze();
+            string output = Path.Combine(folder, "out");
+            TestImages.WriteFits(form.Documents[0].Path, 600, 400, TestImages.Sky(600, 400, 3, TestImages.TrailLine));
+            Directory.CreateDirectory(Path.Combine(output, "sub"));
+            File.WriteAllText(Path.Combine(output, "sub", "two.fit"), "vorhanden");
+            Wait(form.Save(output));
+
+            Assert.Contains("geändert", form.Documents[0].Row.SubItems[1].Text);
+            Assert.False(File.Exists(Path.Combine(output, "one.fits")));
+            Assert.Equal("vorhanden", File.ReadAllText(Path.Combine(output, "sub", "two.fit")));
+            Assert.DoesNotContain("Gespeichert", form.Documents[1].Row.SubItems[1].Text);
+        }
     }
 }
