@@ -17,13 +17,14 @@ namespace DNTrailCleaner
         /// under this budget. One image always runs, however large.
         /// </summary>
         private const long MemoryBudget = 2L * 1024 * 1024 * 1024;
+        private static readonly Settings Defaults = new Settings();
         internal readonly List<Document> Documents = new List<Document>();
         internal readonly ListView Files = new ListView { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, MultiSelect = false, HideSelection = false };
         internal readonly CheckedListBox Trails = new CheckedListBox { Dock = DockStyle.Bottom, Height = 160, CheckOnClick = true, IntegralHeight = false };
         internal readonly TrailCanvas Canvas = new TrailCanvas();
-        internal readonly NumericUpDown Sensitivity = new NumericUpDown { Minimum = 1, Maximum = 10, Value = 6, Width = 50 };
+        internal readonly NumericUpDown Sensitivity = new NumericUpDown { Minimum = 1, Maximum = 10, Value = Defaults.Sensitivity, Width = 50 };
         internal readonly NumericUpDown MinimumLength = new NumericUpDown { Minimum = 1, Maximum = 100000, Value = Settings.DefaultMinimumLength, Width = 70 };
-        internal readonly NumericUpDown MaskMargin = new NumericUpDown { Minimum = 0, Maximum = 1000, Value = 3, Width = 60 };
+        internal readonly NumericUpDown MaskMargin = new NumericUpDown { Minimum = 0, Maximum = 1000, Value = Defaults.Margin, Width = 60 };
         internal readonly CheckBox ExtendTrails = new CheckBox { Text = "Bis zum Bildrand verlängern", AutoSize = true };
         internal readonly ComboBox ViewMode = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 130 };
         internal readonly CheckBox FillBackground = new CheckBox { Text = "Hintergrund füllen", AutoSize = true };
