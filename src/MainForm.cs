@@ -294,7 +294,7 @@ namespace DNTrailCleaner
             Canvas.Image = document.Image;
             Canvas.Result = document.Result;
             Canvas.Invalidate();
-            foreach (Trail trail in document.Result.Trails) Trails.Items.Add(trail, trail.Enabled);
+            foreach (Trail trail in document.Result.Trails) Trails.SetItemChecked(Trails.Items.Add(trail), trail.Enabled);
         }
 
         /// <summary>
