@@ -178,7 +178,9 @@ namespace DNTrailCleaner
         public static bool Finite(double x) { return !double.IsNaN(x) && !double.IsInfinity(x); }
         public double Value(int pixel)
         {
-            return ReadStoredValue(pixel) * BScale + BZero;
+            double stored = ReadStoredValue(pixel);
+            // A BLANK sample is undefined and reads as NaN, so it is skipped like any non-finite value.
+            return blankSample.HasValue && stored == blankSample.Value ? double.NaN : stored * BScale + BZero;
         }
 
         double[] MeasureBayerOffsets()
@@ -228,7 +230,7 @@ namespace DNTrailCleaner
             else if (Bitpix == 32 || Bitpix == -32)
             {
                 uint raw = (uint)((Raw[offset] << 24) | (Raw[offset + 1] << 16) | (Raw[offset + 2] << 8) | Raw[offset + 3]);
-                stored = Bitpix == 32 ? (int)raw : *((float*)&raw);
+                stored = Bitpix == 32 ? (double)(int)raw : *((float*)&raw);
             }
             else
             {
@@ -261,8 +263,8 @@ namespace DNTrailCleaner
             float[] result = new float[w * h];
             int outputWidth = w, step = bin;
             // The fast path covers only mono unsigned 16-bit data in the common BZERO 32768
-            // layout.
-            bool unsigned16 = Channels == 1 && Bitpix == 16 && BScale == 1.0 && BZero == 32768.0;
+            // layout without BLANK, as it reads no sample as undefined.
+            bool unsigned16 = Channels == 1 && Bitpix == 16 && BScale == 1.0 && BZero == 32768.0 && !blankSample.HasValue;
             Parallel.For(0, h, options, y =>
             {
                 int top = y * step, bottom = Math.Min(Height, top + step);

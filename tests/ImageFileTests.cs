@@ -36,6 +36,12 @@ namespace TrailCleaner.Tests
             Assert.Equal(3, colour.Channels);
             Assert.Equal(-100, colour.Value(0));
             Assert.Equal(2 * 32 * 33 * 0.25 + 5 * 0.25 - 100, colour.Value(2 * 32 * 33 + 5));
+
+            // 32-bit integers above 2^24 keep every digit.
+            var wide = new FitsBuffer(32, 32, 1, 32, false, new Dictionary<string, string>());
+            new byte[] { 1, 0, 0, 1 }.CopyTo(wide.Bytes, wide.PixelOffset);
+            File.WriteAllBytes(Path.Combine(folder, "wide.fits"), wide.Bytes);
+            Assert.Equal(16777217, Open(Path.Combine(folder, "wide.fits")).Value(0));
         }
 
         [Fact]
