@@ -179,7 +179,8 @@ namespace DNTrailCleaner
         public double Value(int pixel)
         {
             double stored = ReadStoredValue(pixel);
-            // A BLANK sample is undefined and reads as NaN, so it is skipped like any non-finite value.
+            // A BLANK sample is undefined and reads as NaN, so it is skipped like any non-finite
+            // value.
             return blankSample.HasValue && stored == blankSample.Value ? double.NaN : stored * BScale + BZero;
         }
 
