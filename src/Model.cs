@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
-using C = System.Collections.Generic;
 using System.Globalization;
 
 namespace DNTrailCleaner
