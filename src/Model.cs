@@ -25,7 +25,7 @@ namespace DNTrailCleaner
     public sealed class Settings
     {
         public int Sensitivity = 6;
-        public int MinLength = 100;
+        public int MinLength = DefaultMinimumLength;
         public int Margin = 3;
         public bool Extend;
 
