@@ -64,7 +64,7 @@ namespace DNTrailCleaner {
    double noise=Median(noiseSample)*1.4826; analysis.Noise=noise;
    // A flat residual yields no noise scale and no trails, so thresholds never divide by zero.
    if(noise<1e-20) return analysis;
-   System.Collections.Generic.List<StarSource> starSources; GuidingShape guiding;
+   List<StarSource> starSources; GuidingShape guiding;
    var star=StarRegions(work,w,h,noise,options,out starSources,out guiding);
    var mask=new bool[w*h]; double threshold=med+noise*settings.Threshold;
    // Filled pixels are excluded by rechecking the unmodified preview.
