@@ -191,9 +191,9 @@ namespace DNTrailCleaner {
      var original=candidate.Clone(); MapToOriginal(original,bin);
      if(!RidgeAddsCoverage(original,covered))continue;
      // A run triple in GeometryRuns form {start, end, width} covering the whole ridge.
-     double originalLength=AxisLength(original); double[] noRunEdge={0,originalLength,2*bin+settings.Margin};
-     if(IsEdgeRun(original,noRunEdge,analysis,stars,token)
-      || IsIrregularRidge(original,noRunEdge,analysis,token)
+     double originalLength=AxisLength(original); double[] wholeRun={0,originalLength,2*bin+settings.Margin};
+     if(IsEdgeRun(original,wholeRun,analysis,stars,token)
+      || IsIrregularRidge(original,wholeRun,analysis,token)
       || !HasSensorRidge(fits,original,analysis,stars,settings,token)) continue;
      original.StableRidge=true;
      original.Segments=AdaptiveMasks(fits,original,noise*bin,bin,settings,stars,w,h,token,true,bin);
@@ -227,9 +227,9 @@ namespace DNTrailCleaner {
     foreach(Trail part in segments){
      if(!RidgeAddsCoverage(part,covered))continue;
      double length=AxisLength(part);
-     double[] noRunEdge={0,length,2*bin+settings.Margin};
+     double[] wholeRun={0,length,2*bin+settings.Margin};
      if(IsStellarSpike(part,sources,image,w,h,bin,noise,true) || IsFadingStellarRay(part,sources,image,analysis)
-      || IsEdgeRun(part,noRunEdge,analysis,stars,token))continue;
+      || IsEdgeRun(part,wholeRun,analysis,stars,token))continue;
      part.StableRidge=true;
      var sections=AdaptiveMasks(fits,part,noise*bin,bin,settings,stars,w,h,token,true,bin)
       .Where(section=>ConfirmMonoRidge(fits,analysis,stars,section,settings,sameAsGuiding)).ToList();
@@ -783,7 +783,7 @@ namespace DNTrailCleaner {
   }
   private static bool IsEdgeRun(Trail axis,double[] run,Analysis analysis,bool[] stars,CancellationToken token){
    double length=AxisLength(axis),ux=(axis.X2-axis.X1)/length,uy=(axis.Y2-axis.Y1)/length;
-   int w=analysis.PreviewWidth,h=analysis.PreviewHeight,flatCounts=0;
+   int w=analysis.PreviewWidth,h=analysis.PreviewHeight,stepCount=0;
    foreach(var separation in new[]{3.0,5.0,8.0}){
     token.ThrowIfCancellationRequested();
     var ownDifference=new List<float>();var crossDifference=new List<float>();
@@ -802,14 +802,14 @@ namespace DNTrailCleaner {
     double major=Math.Max(a,b),minor=Math.Min(a,b);
     // A step is present when one side differs by over 1.5 noise more than the other and the
     // smaller side is under 35% of the larger. Two of the three separations must show it.
-    if(major-minor>1.5 && minor<.35*major)flatCounts++;
+    if(major-minor>1.5 && minor<.35*major)stepCount++;
    }
-   return flatCounts>=2;
+   return stepCount>=2;
   }
   private static bool HasParallelFlightSupport(MaskGroup group,List<MaskGroup> groups,
    Analysis analysis,Settings settings){
    double length=AxisLength(group.Axis),ux=(group.Axis.X2-group.Axis.X1)/length,uy=(group.Axis.Y2-group.Axis.Y1)/length;
-   var laterEdges=new List<double[]>();
+   var lateralEdges=new List<double[]>();
    foreach(var other in groups.Where(g=>g!=group&&g.Strong&&g.Runs.Any(r=>r[1]-r[0]>=700))){
     double otherLength=AxisLength(other.Axis);
     double dot=Math.Abs(((other.Axis.X2-other.Axis.X1)*ux+(other.Axis.Y2-other.Axis.Y1)*uy)/otherLength);
@@ -822,9 +822,9 @@ namespace DNTrailCleaner {
     double radius=Median(other.Parts.Select(p=>(float)Math.Max(1.2,p.Radius-settings.Margin)).ToArray());
     // True once two strong long groups lie parallel beside this one and are laterally separated by
     // more than max(6·bin, both radii).
-    if(laterEdges.Any(edge=>Math.Abs(edge[0]-normal)>=Math.Max(6*analysis.Bin,edge[1]+radius)))
+    if(lateralEdges.Any(edge=>Math.Abs(edge[0]-normal)>=Math.Max(6*analysis.Bin,edge[1]+radius)))
      return true;
-    laterEdges.Add(new[]{normal,radius});
+    lateralEdges.Add(new[]{normal,radius});
    }return false;
   }
   private static List<MaskGroup> CollectMaskGroups(Analysis analysis,CancellationToken token){
@@ -914,10 +914,10 @@ namespace DNTrailCleaner {
    if(sorted.Count==0)return 0;
    // Weights each part by its length, at least 1. Example: radii 2/3/6 with lengths 100/300/100
    // and q=0.25 gives target 125, reached at radius 3. Empty input returns 0.
-   double target=quantile*sorted.Sum(p=>Math.Max(1,AxisLength(p)));double so=0;
+   double target=quantile*sorted.Sum(p=>Math.Max(1,AxisLength(p)));double cumulative=0;
    foreach(var part in sorted){
-    so+=Math.Max(1,AxisLength(part));
-    if(so>=target)return selector(part);
+    cumulative+=Math.Max(1,AxisLength(part));
+    if(cumulative>=target)return selector(part);
    }
    return selector(sorted[sorted.Count-1]);
   }
@@ -1192,9 +1192,9 @@ namespace DNTrailCleaner {
    // Iterating j downward lets RemoveAt(j) skip nothing.
    for(int i=0;i<groups.Count;i++)for(int j=groups.Count-1;j>i;j--){
     var first=groups[i];var second=groups[j];
-    var long_=AxisLength(first.Axis)>=AxisLength(second.Axis)?first:second;
-    var short_=ReferenceEquals(long_,first)?second:first;
-    if(!CollinearGroup(long_.Axis,short_.Axis))continue;
+    var longer=AxisLength(first.Axis)>=AxisLength(second.Axis)?first:second;
+    var shorter=ReferenceEquals(longer,first)?second:first;
+    if(!CollinearGroup(longer.Axis,shorter.Axis))continue;
     first.Parts.AddRange(second.Parts);first.Radius=Math.Min(first.Radius,second.Radius);
     FitGroupAxis(first);groups.RemoveAt(j);
    }
@@ -1263,10 +1263,10 @@ namespace DNTrailCleaner {
      // 155 px, and the star within 2R+6 of the section. The reach tested is then bounded by the
      // image border and clamped to 28..80 px.
      if(star.Peak<600*noise||distance>155||t<-reach||t>len+reach)continue;
-     double borderDistance=Math.Min(star.X-6,w-7-star.X)/Math.Max(1e-8,Math.Abs(ux));
+     double borderDistanceX=Math.Min(star.X-6,w-7-star.X)/Math.Max(1e-8,Math.Abs(ux));
      double borderDistanceY=Math.Min(star.Y-6,h-7-star.Y)/Math.Max(1e-8,Math.Abs(uy));
-     double reachY=Math.Min(80,Math.Max(28,distance));
-     end=Math.Min(Math.Min(borderDistance,borderDistanceY),reachY);
+     double reachLimit=Math.Min(80,Math.Max(28,distance));
+     end=Math.Min(Math.Min(borderDistanceX,borderDistanceY),reachLimit);
     }else if(t<len*.18 || t>len*.82)continue;
     if(end<inner+10)continue;
     // The flank must remain continuous, bright enough, and decay.
@@ -1338,22 +1338,22 @@ namespace DNTrailCleaner {
   }
   private static List<Trail> NearbySections(float[] image,int w,int h,Trail track,List<Trail> flashes,double noise,Settings settings,bool[] stars,List<StarSource> sources,int bin,CancellationToken token){
    var result=new List<Trail>();
-   double rx=track.X2-track.X1,ry=track.Y2-track.Y1,len2=Math.Sqrt(rx*rx+ry*ry);
-   double ux=rx/len2,uy=ry/len2,vx=-uy,vy=ux;
-   var existingWindows=new List<SearchWindow>();
+   double rx=track.X2-track.X1,ry=track.Y2-track.Y1,len=Math.Sqrt(rx*rx+ry*ry);
+   double ux=rx/len,uy=ry/len,vx=-uy,vy=ux;
+   var searchWindows=new List<SearchWindow>();
    foreach(var s in flashes){
     double s1=(s.X1-track.X1)*ux+(s.Y1-track.Y1)*uy,s2=(s.X2-track.X1)*ux+(s.Y2-track.Y1)*uy;
     // Each section is searched 40 px beyond both ends.
-    existingWindows.Add(new SearchWindow{First=Math.Min(s1,s2)-40,Last=Math.Max(s1,s2)+40});
+    searchWindows.Add(new SearchWindow{First=Math.Min(s1,s2)-40,Last=Math.Max(s1,s2)+40});
    }
    if(settings.Sensitivity<5){
     var extension=track.Clone();Extend(extension,w,h);
     double e0=(extension.X1-track.X1)*ux+(extension.Y1-track.Y1)*uy,e1=(extension.X2-track.X1)*ux+(extension.Y2-track.Y1)*uy;
     // Windows of 900 px every 850 px overlap by 50 px along the extended track.
-    for(double s=Math.Min(e0,e1);s<Math.Max(e0,e1);s+=850)existingWindows.Add(new SearchWindow{
+    for(double s=Math.Min(e0,e1);s<Math.Max(e0,e1);s+=850)searchWindows.Add(new SearchWindow{
      First=s,Last=Math.Min(s+900,Math.Max(e0,e1)),AlongTrajectory=true});
    }
-   foreach(var search in existingWindows){
+   foreach(var search in searchWindows){
     token.ThrowIfCancellationRequested();
     double first=search.First;
     int counts=Math.Min(1500,(int)Math.Ceiling(search.Last-search.First));
@@ -1363,8 +1363,8 @@ namespace DNTrailCleaner {
     var supported=new bool[data.Length];
     var window=new float[11];
     for(int nIndex=0;nIndex<normalSpan;nIndex++)for(int sIndex=0;sIndex<counts;sIndex++){
-     double s=first+sIndex,wanted=nIndex-normalSpan/2;
-     double x=track.X1+s*ux+wanted*vx,y=track.Y1+s*uy+wanted*vy;
+     double s=first+sIndex,normal=nIndex-normalSpan/2;
+     double x=track.X1+s*ux+normal*vx,y=track.Y1+s*uy+normal*vy;
      if(x<6||y<6||x>=w-7||y>=h-7||IsStar(stars,w,h,x,y))continue;
      // Each cell is the median of 11 samples along the track.
      for(int o=-5;o<=5;o++)window[o+5]=(float)Sample(image,w,h,x+o*ux,y+o*uy);
@@ -1373,26 +1373,26 @@ namespace DNTrailCleaner {
      double axialThreshold=settings.Sensitivity<5?settings.Threshold:settings.NearbyThreshold;
      supported[nIndex*counts+sIndex]=value>noise*axialThreshold;
     }
-    var previous=new int[supported.Length];
+    var queue=new int[supported.Length];
     for(int start=0;start<supported.Length;start++){
      if(!supported[start])continue;
-     var part=new List<int>();int read=0,write=1;previous[0]=start;supported[start]=false;
+     var part=new List<int>();int read=0,write=1;queue[0]=start;supported[start]=false;
      double sx=0,sy=0,sxx=0,syy=0,sxy=0,sum=0,maximum=0;
      while(read<write){
-      int cell=previous[read++];
+      int cell=queue[read++];
       int ns=cell%counts,nn=cell/counts;part.Add(cell);
       sx+=ns;sy+=nn;sxx+=(double)ns*ns;syy+=(double)nn*nn;sxy+=(double)ns*nn;
       sum+=data[cell];maximum=Math.Max(maximum,data[cell]);
       for(int y=Math.Max(0,nn-1);y<=Math.Min(normalSpan-1,nn+1);y++)
        for(int x=Math.Max(0,ns-1);x<=Math.Min(counts-1,ns+1);x++){
         int candidate=y*counts+x;
-        if(supported[candidate]){supported[candidate]=false;previous[write++]=candidate;}
+        if(supported[candidate]){supported[candidate]=false;queue[write++]=candidate;}
        }
      }
      int n=part.Count;
-     double authorizedThreshold=settings.Sensitivity<5?settings.Threshold:1+settings.Conservatism;
-     double authorizedMaximum=settings.Sensitivity<5?settings.Threshold*1.5:1.8+1.5*settings.Conservatism;
-     if(n<24 || sum/n<noise*authorizedThreshold || maximum<noise*authorizedMaximum)continue;
+     double requiredMean=settings.Sensitivity<5?settings.Threshold:1+settings.Conservatism;
+     double requiredMaximum=settings.Sensitivity<5?settings.Threshold*1.5:1.8+1.5*settings.Conservatism;
+     if(n<24 || sum/n<noise*requiredMean || maximum<noise*requiredMaximum)continue;
      double mx=sx/n,my=sy/n;
      double vxx=sxx/n-mx*mx,vyy=syy/n-my*my,vxy=sxy/n-mx*my;
      double angle=.5*Math.Atan2(2*vxy,vxx-vyy),ux0=Math.Cos(angle),uy0=Math.Sin(angle);
@@ -1480,9 +1480,9 @@ namespace DNTrailCleaner {
     profile[n+80]=samples.Count>=Math.Max(8,sampleCount/4)?Median(samples.ToArray()):double.NaN;
    }
    // Keep the raw peak for saturation, but measure the smoothed local core contrast.
-   double signed=double.NegativeInfinity;
+   double rawPeak=double.NegativeInfinity;
    for(int n=72;n<=88;n++){
-    if(FitsImage.Finite(profile[n]))signed=Math.Max(signed,profile[n]);
+    if(FitsImage.Finite(profile[n]))rawPeak=Math.Max(rawPeak,profile[n]);
     double axial=.25*profile[n-1]+.5*profile[n]+.25*profile[n+1];
     double side1=.25*profile[n-3]+.5*profile[n-2]+.25*profile[n-1];
     double side2=.25*profile[n+1]+.5*profile[n+2]+.25*profile[n+3];
@@ -1497,7 +1497,7 @@ namespace DNTrailCleaner {
     double limit=(fits.BScale>0?maximumIntegerValue:minimumIntegerValue)*fits.BScale+fits.BZero;
     // Example: BITPIX 16, BSCALE 1, BZERO 32768 gives a limit of 65535, so a peak of 65533 or more
     // is saturated. A negative BSCALE maps the integer minimum to the top value.
-    part.Saturated=signed>=limit-2*Math.Abs(fits.BScale);
+    part.Saturated=rawPeak>=limit-2*Math.Abs(fits.BScale);
    }
    bool subtractedPedestal=part.StableRidge && SubtractSmoothPedestal(fits,part,profile,
     noise,sampleCount,stars,w,h,bin);
@@ -1529,9 +1529,9 @@ namespace DNTrailCleaner {
    // The longer side may be at most 1.4 times the shorter side plus 1.5 px. Example: below 3 px
    // and above 10 px gives min(10, 3*1.4+1.5) = 5.7, so the radius is 6.45 plus Margin. When the
    // peak never passes required, both sides are 0 and the radius is 1.2 plus Margin.
-   double com=peak-below,com2=above-peak;
-   double shortSide=Math.Min(com,com2);
-   double profileDistance=Math.Max(com,com2);
+   double belowSide=peak-below,aboveSide=above-peak;
+   double shortSide=Math.Min(belowSide,aboveSide);
+   double profileDistance=Math.Max(belowSide,aboveSide);
    profileDistance=Math.Min(profileDistance,shortSide*1.4+1.5);
    // The part is moved sideways so its axis sits on the profile peak. Callers receive the
    // recentred coordinates.
@@ -1579,7 +1579,7 @@ namespace DNTrailCleaner {
      ridge=Math.Max(ridge,profile[n]-.5*(profile[n-2]+profile[n+2]));
    // A core ridge of at least 3 noise/sqrt(samples) must exist before anything is subtracted.
    if(ridge<3*noise/Math.Sqrt(samples))return false;
-   double n0=0,s0=0,s2=0,s4=0,t0=0,t1=0,qrs=0;
+   double n0=0,s0=0,s2=0,s4=0,t0=0,t1=0,slopeSum=0;
    for(int n=12;n<=40;n++){
     double left=profile[80-n],right=profile[80+n];
     if(!FitsImage.Finite(left)||!FitsImage.Finite(right))continue;
@@ -1587,13 +1587,13 @@ namespace DNTrailCleaner {
     // over offsets 12..40. The antisymmetric part gives slope = Σ n·(right-left)/2 / Σ n². The sum
     // over the core is left out of both fits.
     double q=n*n,pedestal=(left+right)/2;
-    n0++;s0+=q;s2+=q*q;s4+=q*q*q;t0+=pedestal;t1+=q*pedestal;qrs+=n*(right-left)/2;
+    n0++;s0+=q;s2+=q*q;s4+=q*q*q;t0+=pedestal;t1+=q*pedestal;slopeSum+=n*(right-left)/2;
    }
    double denominator=n0*s2-s0*s0;
    if(n0<10 || denominator<1e-12)return false;
    double curvature=(n0*t1-s0*t0)/denominator;
    double intercept=(t0-curvature*s0)/n0;
-   double slope=qrs/s0;
+   double slope=slopeSum/s0;
    // Modifies the caller's profile in place, so later floor and width steps see the pedestal-free
    // values.
    for(int i=0;i<profile.Length;i++){
