@@ -199,25 +199,25 @@ internal static class XisfFile {
         // nibble the match length minus 4, followed by a two-byte little-endian distance. The
         // block ends after a literal run, and matches may only refer back to bytes this block has
         // already written.
-        int end = start + count, last = offset + size, op = start, oo = offset;
-        while (op < end) {
-            int token = data[op++];
-            int literal = Lz4Length(data, ref op, end, token >> 4);
-            if (literal > end - op || literal > last - oo) throw new IOException("Ungültiger LZ4-Datenblock in der XISF-Datei.");
-            Buffer.BlockCopy(data, op, output, oo, literal); op += literal; oo += literal;
-            if (op == end) break;
-            if (end - op < 2) throw new IOException("Unvollständiger XISF-LZ4-Block.");
-            int distance = data[op] | (data[op + 1] << 8); op += 2;
-            if (distance == 0 || distance > oo - offset) throw new IOException("Ungültiger Verweis im XISF-LZ4-Block.");
-            int match = Lz4Length(data, ref op, end, token & 15);
-            if (match > last - oo - 4) throw new IOException("Der entpackte XISF-LZ4-Block ist zu groß.");
-            int copyEnd = oo + match + 4;
+        int end = start + count, last = offset + size, read = start, write = offset;
+        while (read < end) {
+            int token = data[read++];
+            int literal = Lz4Length(data, ref read, end, token >> 4);
+            if (literal > end - read || literal > last - write) throw new IOException("Ungültiger LZ4-Datenblock in der XISF-Datei.");
+            Buffer.BlockCopy(data, read, output, write, literal); read += literal; write += literal;
+            if (read == end) break;
+            if (end - read < 2) throw new IOException("Unvollständiger XISF-LZ4-Block.");
+            int distance = data[read] | (data[read + 1] << 8); read += 2;
+            if (distance == 0 || distance > write - offset) throw new IOException("Ungültiger Verweis im XISF-LZ4-Block.");
+            int match = Lz4Length(data, ref read, end, token & 15);
+            if (match > last - write - 4) throw new IOException("Der entpackte XISF-LZ4-Block ist zu groß.");
+            int copyEnd = write + match + 4;
             // Copies in chunks no longer than the distance, so source and destination never
             // overlap. After each chunk the repeated pattern is twice as long, so the distance
             // grows. An 8-byte match at distance 1 copies 1, 2, 4, then 1 byte.
-            while (oo < copyEnd) { int part = Math.Min(distance, copyEnd - oo); Buffer.BlockCopy(output, oo - distance, output, oo, part); oo += part; distance += part; }
+            while (write < copyEnd) { int part = Math.Min(distance, copyEnd - write); Buffer.BlockCopy(output, write - distance, output, write, part); write += part; distance += part; }
         }
-        if (oo != last) throw new IOException("Der entpackte XISF-LZ4-Block ist unvollständig.");
+        if (write != last) throw new IOException("Der entpackte XISF-LZ4-Block ist unvollständig.");
     }
     private static int Lz4Length(byte[] data, ref int offset, int end, int length) {
         if (length != 15) return length;
@@ -260,7 +260,7 @@ internal static class XisfFile {
         byte[] output = fits.Bytes; int write = fits.PixelOffset; int items = pixels.Length / itemSize;
         // FITS needs big-endian samples, so for little-endian input reading starts at the last,
         // most significant byte and steps backwards.
-        int loByte = littleEndian ? size - 1 : 0;
+        int firstByte = littleEndian ? size - 1 : 0;
         // A byte-shuffled block stores byte j of item i at j × items + i, so the next byte of a
         // sample lies one whole plane away.
         int sampleStep = littleEndian ? -1 : 1, shuffleStep = itemSize == 1 ? sampleStep : items * sampleStep;
@@ -269,7 +269,7 @@ internal static class XisfFile {
                 if ((pixel & 65535) == 0) token.ThrowIfCancellationRequested();
                 // Output is always planar, one channel after another. "Normal" storage interleaves
                 // channels in the input.
-                int sample = (interleaved ? pixel * channels + channel : channel * area + pixel) * size + loByte;
+                int sample = (interleaved ? pixel * channels + channel : channel * area + pixel) * size + firstByte;
                 if (itemSize == 1 || itemSize == size) {
                     // With four little-endian UInt16 pixels shuffled at item size 2, items is 4.
                     // Pixel 1 starts at sample 3 and reads index 5, then index 1.
