@@ -476,7 +476,7 @@ namespace DNTrailCleaner
             int found = 0, sumPosition = 0;
             // At most samples.Length (7) pixels are read. Reading stops at the first masked pixel
             // or the image edge. Unusable samples are skipped but still use up a slot.
-            for (int offsetSample = 0, pos = start; offsetSample < samples.Length && pos >= 0 && pos < limit; offsetSample++, pos += step)
+            for (int slot = 0, pos = start; slot < samples.Length && pos >= 0 && pos < limit; slot++, pos += step)
             {
                 int pixel = origin + pos * stride; if (mask[pixel]) break;
                 double value = ReadStoredValue(offset + pixel);
