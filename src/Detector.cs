@@ -1579,7 +1579,7 @@ namespace DNTrailCleaner {
      ridge=Math.Max(ridge,profile[n]-.5*(profile[n-2]+profile[n+2]));
    // A core ridge of at least 3 noise/sqrt(samples) must exist before anything is subtracted.
    if(ridge<3*noise/Math.Sqrt(samples))return false;
-   double n0=0,s0=0,s2=0,s4=0,t0=0,t1=0,slopeSum=0;
+   double n0=0,s0=0,s2=0,t0=0,t1=0,slopeSum=0;
    for(int n=12;n<=40;n++){
     double left=profile[80-n],right=profile[80+n];
     if(!FitsImage.Finite(left)||!FitsImage.Finite(right))continue;
@@ -1587,7 +1587,7 @@ namespace DNTrailCleaner {
     // over offsets 12..40. The antisymmetric part gives slope = Σ n·(right-left)/2 / Σ n². The sum
     // over the core is left out of both fits.
     double q=n*n,pedestal=(left+right)/2;
-    n0++;s0+=q;s2+=q*q;s4+=q*q*q;t0+=pedestal;t1+=q*pedestal;slopeSum+=n*(right-left)/2;
+    n0++;s0+=q;s2+=q*q;t0+=pedestal;t1+=q*pedestal;slopeSum+=n*(right-left)/2;
    }
    double denominator=n0*s2-s0*s0;
    if(n0<10 || denominator<1e-12)return false;
