@@ -1614,8 +1614,7 @@ namespace DNTrailCleaner {
    // The horizontal pass finishes before this one, so input and result may be the same array; tmp
    // must differ from both.
    Parallel.For(0,(w+stripe-1)/stripe,options,tile=>{
-    const int span=32;
-    int x0=tile*span,width=Math.Min(span,w-x0);
+    int x0=tile*stripe,width=Math.Min(stripe,w-x0);
     var sums=new double[width];
     for(int i=-r;i<=r;i++){
      int row=Math.Max(0,Math.Min(h-1,i))*w+x0;
