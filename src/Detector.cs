@@ -1705,10 +1705,10 @@ namespace DNTrailCleaner {
    foreach(var peak in all){
     if(!result.Any(q=>{
      double d=Math.Abs(q.Angle-peak.Angle);
-     // 0.02618 rad is π/120, i.e. 1.5°. A peak is suppressed near a kept one within 1.5° and 4 rho
+     // π/120 rad is 1.5°. A peak is suppressed near a kept one within 1.5° and 4 rho
      // bins. Near the 0/180° wrap, the same line appears with rho negated, so that case compares
      // rho against -rho.
-     return d<.02617993877991494&&Math.Abs(q.Rho-peak.Rho)<4||d>3.115412714809878&&Math.Abs(q.Rho+peak.Rho)<4;
+     return d<Math.PI/120&&Math.Abs(q.Rho-peak.Rho)<4||d>Math.PI-Math.PI/120&&Math.Abs(q.Rho+peak.Rho)<4;
     }))
      result.Add(peak);
     if(result.Count>=200)break;
