@@ -281,8 +281,8 @@ namespace DNTrailCleaner
                             // and BZERO is 32768. For example, stored 0x8000 (-32768) reads as 0.
                             // The int sum cannot overflow, because the bin is at most 48, so a
                             // block holds at most 48 × 48 × 65535.
-                            for (int rowEnd = rowStart + 2 * (right - left), unsigned = rowStart; unsigned < rowEnd; unsigned += 2)
-                                sum += ((Raw[unsigned] ^ 128) << 8) | Raw[unsigned + 1];
+                            for (int rowEnd = rowStart + 2 * (right - left), offset = rowStart; offset < rowEnd; offset += 2)
+                                sum += ((Raw[offset] ^ 128) << 8) | Raw[offset + 1];
                         }
                         double centred = (double)sum / ((bottom - top) * (right - left));
                         // With even block sides every parity appears equally often, and the
