@@ -387,8 +387,8 @@ namespace DNTrailCleaner {
    for(int row=0;row<count;row++){
     int k=strip.Start+row;
     for(int i=0;i<primary;i++){
-     int value=strip.Reverse?primary-1-i:i;
-     a[row*pad+i]=image[strip.Transpose?value*width+k:k*width+value];
+     int along=strip.Reverse?primary-1-i:i;
+     a[row*pad+i]=image[strip.Transpose?along*width+k:k*width+along];
     }
    }
    var peaks=new List<RidgeSeed>();
